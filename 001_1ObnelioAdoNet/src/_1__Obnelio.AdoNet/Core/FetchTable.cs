@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Threading.Tasks;
+using Obnelio.Common.ToolKit;
+
+namespace Obnelio.AdoNet.Core
+{
+    public class FetchTable : DbFetchResult<IEnumerable<IDictionary<string, object>>>
+    {
+        public int Count
+        {
+            get { return Data == null ? 0 : Data.Count(); }
+        }
+
+        public bool IsEmpty
+        {
+            get { return Count <= 0; }
+        }
+
+        protected IDictionary<string, Type> RawColumns { get; private set; }
+
+        public FetchTable()
+        {
+            FetchSchema = FetchSchema.Table;
+
+            RawColumns = new Dictionary<string, Type>();
+            Data = new IDictionary<string, object>[] { };
+        }
+
+        public override async Task<IEnumerable<IDictionary<string, object>>> GetDataAsync(AdoDataSource datasource, DbCommand command)
+        {
+            var dataRows = new List<IDictionary<string, object>>().AsEnumerable();
+
+            var singleTable = new SingleTable();
+            await singleTable.FillAsync(datasource, command);
+
+            dataRows = singleTable.Rows;
+            RawColumns = singleTable.RawColumns;
+
+            return dataRows;
+        }
+
+        public IEnumerable<TEntity> DataAs<TEntity>()
+        {
+            return Data == null ? new List<TEntity>() : JsonHelper.ConvertArray<TEntity>(Data, false);
+        }
+
+        public TEntity FirstAs<TEntity>()
+        {
+            return DataAs<TEntity>().FirstOrDefault();
+        }
+    }
+}
