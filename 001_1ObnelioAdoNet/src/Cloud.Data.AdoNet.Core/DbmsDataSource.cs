@@ -54,7 +54,7 @@ namespace Obnelio.AdoNet.Core
 
         public virtual async Task<T> SqlScalar<T>(
             String commandText,
-            object inputValues,
+            object inputValues = null,
             DbCommandOptions options = null)
         {
             var tuple = CommandTypeAndParameters(ref commandText, inputValues, options);

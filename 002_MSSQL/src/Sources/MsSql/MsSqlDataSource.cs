@@ -29,7 +29,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlNonQuery(CommandType.Text, sqlScript, p, options);
@@ -40,7 +40,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlScalar<T>(CommandType.Text, sqlScript, p, options);
@@ -51,7 +51,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlScalar(CommandType.Text, sqlScript, p, options);
@@ -62,7 +62,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchNonQuery(CommandType.Text, sqlScript, p, options);
@@ -73,7 +73,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchScalar(CommandType.Text, sqlScript, p, options);
@@ -84,7 +84,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchRecord(CommandType.Text, sqlScript, p, options);
@@ -95,7 +95,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchTable(CommandType.Text, sqlScript, p, options);
@@ -107,7 +107,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetch<TFetchResult, TData>(CommandType.Text, sqlScript, p, options);
@@ -118,7 +118,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchRecord<TEntity>(CommandType.Text, sqlScript, p, options);
@@ -129,14 +129,14 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchTable<TEntity>(CommandType.Text, sqlScript, p, options);
 
         }
 
-        public virtual async Task<FetchMultiSet> SqlFetchMultiSet(string sqlScript, object inputValues, DbCommandOptions options = null)
+        public virtual async Task<FetchMultiSet> SqlFetchMultiSet(string sqlScript, object inputValues = null, DbCommandOptions options = null)
         {
             return await SqlFetch<FetchMultiSet, Dictionary<string, SingleTable>>(sqlScript, inputValues, options);
         }
@@ -146,7 +146,7 @@ namespace Obnelio.AdoNet.MSSQL
             var p = CreateDbParameters(ParameterDirection.Input, inputValues);
             if (outputValues != null)
             {
-                AppendParameters(p, ParameterDirection.Output, outputValues);
+                p = AppendParameters(p, ParameterDirection.Output, outputValues);
             }
 
             return await SqlFetchSet<FetchMultiSet, Dictionary<string, SingleTable>>(CommandType.Text, sqlScript, p, options);

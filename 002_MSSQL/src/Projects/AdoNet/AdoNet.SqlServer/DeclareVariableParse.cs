@@ -38,7 +38,7 @@ namespace Obnelio.AdoNet.MSSQL
             }
             Definition = StringHelper.StringConcate(list.Select(i => i.Text), " ");
 
-            IsHasDefaultValue = list.Where(i => i.TokenType == TSqlTokenType.Equals).Any();
+            IsHasDefaultValue = list.Where(i => i.TokenType == TSqlTokenType.EqualsSign).Any();
             if (input.DataType != null)
             {
                 if (input.DataType.Name != null && input.DataType.Name.Identifiers != null)

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the three libraries and the tests, then runs the tests under Mono.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build tests/Obnelio.Tests.csproj -c Release -nologo -v q
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+mono "$runner" tests/bin/Release/net48/Obnelio.Tests.dll -noshadow | tee /dev/stderr |
+  awk '/Total:/ { for (i = 1; i < NF; i++) { v = $(i + 1); sub(",", "", v); n[$i] = v }
+    print n["Total:"] - n["Failed:"] - n["Errors:"] - n["Skipped:"] " passed, " n["Failed:"] + n["Errors:"] " failed, " n["Skipped:"] " skipped" }'
