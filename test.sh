@@ -1,8 +1,12 @@
 #!/usr/bin/env bash
-# Builds the three libraries and the tests, then runs the tests under Mono.
+# Builds the three libraries and the tests, starts the SQL Server stand-in, runs the tests under Mono, stops the stand-in.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/Obnelio.Tests.csproj -c Release -nologo -v q
+python3 stubs/sqlserver/sqlserver.py --port 14330 &
+server=$!
+trap 'kill $server' EXIT
+for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 mono "$runner" tests/bin/Release/net48/Obnelio.Tests.dll -noshadow | tee /dev/stderr |
   awk '/Total:/ { for (i = 1; i < NF; i++) { v = $(i + 1); sub(",", "", v); n[$i] = v }

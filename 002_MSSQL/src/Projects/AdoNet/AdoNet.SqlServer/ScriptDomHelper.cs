@@ -139,8 +139,8 @@ namespace Obnelio.AdoNet.MSSQL
                 return new List<ProcedureParameterParse>();
             }
 
-            var text = sqlRoutineDefinifion.ToLower();
-            if (text.Contains("begin"))
+            var text = sqlRoutineDefinifion;
+            if (text.ToLower().Contains("begin"))
             {
                 text = StringHelper.SplitString(text, "begin", true).FirstOrDefault();
                 text = ScriptDomHelper.RemoveCommentsFromSQL(text);
