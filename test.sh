@@ -8,6 +8,9 @@ server=$!
 trap 'kill $server' EXIT
 for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
-mono "$runner" tests/bin/Release/net48/Obnelio.Tests.dll -noshadow | tee /dev/stderr |
-  awk '/Total:/ { for (i = 1; i < NF; i++) { v = $(i + 1); sub(",", "", v); n[$i] = v }
-    print n["Total:"] - n["Failed:"] - n["Errors:"] - n["Skipped:"] " passed, " n["Failed:"] + n["Errors:"] " failed, " n["Skipped:"] " skipped" }'
+status=0
+mono "$runner" tests/bin/Release/net48/Obnelio.Tests.dll -noshadow > tests/bin/xunit.log || status=$?
+cat tests/bin/xunit.log
+awk '/Total:/ { for (i = 1; i < NF; i++) { v = $(i + 1); sub(",", "", v); n[$i] = v }
+  print n["Total:"] - n["Failed:"] - n["Errors:"] - n["Skipped:"] " passed, " n["Failed:"] + n["Errors:"] " failed, " n["Skipped:"] " skipped" }' tests/bin/xunit.log
+exit $status

@@ -15,6 +15,7 @@ namespace Obnelio.Tests
     {
         public long Id { get; set; }
         public string Name { get; set; }
+        public DateTime? Born { get; set; }
         public double? Score { get; set; }
     }
 
@@ -38,6 +39,12 @@ namespace Obnelio.Tests
     }
 
     public class NoAttributeSource : AdoDataSource { }
+
+    public class ConnectionStringProbe : AdoDataSource
+    {
+        public ConnectionStringProbe(string connectionString, string providerName) : base(connectionString, providerName) { }
+        public string Build(DbCommandOptions options) { return BuildConnectionString(GetDbProvider().CreateConnection(), options); }
+    }
 
     [DataSourceInfo("")]
     public class EmptyAttributeSource : AdoDataSource { }
@@ -188,6 +195,16 @@ namespace Obnelio.Tests
             var unsupported = new DbCommandOptions { IsUseTransaction = true, TransactionIsolationLevel = IsolationLevel.Snapshot };
             Assert.Throws<ArgumentException>(() => ds.SqlNonQuery(CommandType.Text, "DELETE FROM person", null, unsupported).GetAwaiter().GetResult());
             Assert.Equal(5, Count(ds));
+
+            var timeouts = new List<int>();
+            ds.OnStartDbCommandEvent += (sender, e) => timeouts.Add(e.CommandTimeout);
+            ds.SqlScalar(CommandType.Text, "SELECT 1", null, new DbCommandOptions { Timeout = 2 }).Wait();
+            ds.SqlScalar(CommandType.Text, "SELECT 1", null, new DbCommandOptions { Timeout = 40 }).Wait();
+            Assert.Equal(new[] { 5, 40 }, timeouts);
+
+            var sql = new ConnectionStringProbe("Data Source=db;User ID=app;Password=old", "System.Data.SqlClient").Build(new DbCommandOptions("reader", "secret") { Timeout = 9 });
+            Assert.Equal("Data Source=db;User ID=reader;Password=secret;Connect Timeout=9", sql);
+            Assert.Equal("Data Source=x.sqlite", new ConnectionStringProbe("Data Source=x.sqlite", "Mono.Data.Sqlite").Build(new DbCommandOptions("reader", "secret")));
         }
 
         [Fact]

@@ -12,14 +12,6 @@ using Xunit;
 
 namespace Obnelio.Tests
 {
-    public class Member
-    {
-        public int Id { get; set; }
-        public string Name { get; set; }
-        public DateTime? Born { get; set; }
-        public double? Score { get; set; }
-    }
-
     /// <summary>Objects created once through the library in the SQL Server stand-in.</summary>
     public class SqlServerObjects
     {
@@ -62,6 +54,7 @@ END", null, null).Wait();
             Assert.NotNull(byString.MetaInfo.FindDbObject("dbo.SaveMember", false));
             Assert.NotSame(byString, MsSqlDataSource.Create(ConnectionString));
 
+            Assert.Throws<ArgumentNullException>(() => AdoDataSourceExtensions.FromWebCache<MsSqlDataSource, SqlClientFactory, SqlParameter>(ConnectionString, null));
             WebRequest.Begin();
             try
             {
@@ -133,10 +126,10 @@ END", null, null).Wait();
             Assert.Equal(2, fetch.DataAs<int>());
             Assert.Equal("a", fetch.Parameters.First().Name);
             Assert.Equal(1, ds.SqlFetchNonQuery("UPDATE Member SET Score = 4.5 WHERE Id = @id", new { id = 1 }).Result.Data);
-            var ann = ds.SqlFetchRecord<Member>("SELECT * FROM Member WHERE Name = @name", new { name = "Ann" }).Result;
+            var ann = ds.SqlFetchRecord<Person>("SELECT * FROM Member WHERE Name = @name", new { name = "Ann" }).Result;
             Assert.Equal(new DateTime(1990, 5, 1), ann.Born);
             Assert.Equal("Ann", ds.SqlFetchRecord("SELECT Name FROM Member WHERE Id = @id", new { id = 1 }).Result.Data["Name"]);
-            Assert.Equal(new[] { "Ann", "Bob" }, ds.SqlFetchTable<Member>("SELECT * FROM Member WHERE Id <= @id ORDER BY Id", new { id = 2 }).Result.Select(m => m.Name));
+            Assert.Equal(new[] { "Ann", "Bob" }, ds.SqlFetchTable<Person>("SELECT * FROM Member WHERE Id <= @id ORDER BY Id", new { id = 2 }).Result.Select(m => m.Name));
             Assert.Equal(2, ds.SqlFetchTable("SELECT Id FROM Member WHERE Id <= @id", new { id = 2 }).Result.Count);
             var xml = ds.SqlFetch<FetchXmlData, XmlElement>("SELECT Name FROM Member WHERE Id = @id", new { id = 2 }).Result.Data;
             Assert.Equal("Bob", xml.InnerText);
@@ -162,8 +155,27 @@ END", null, null).Wait();
             Assert.Equal("Dan", named.Data["Name"]);
             Assert.Equal(2.0, named.Data["Score"]);
             Assert.Equal(named.GetParameterValue<int>("id") * 10, named.GetParameterValue("STATUS"));
-            Assert.Equal("Nobody", ds.SqlFetchRecord<Member>("SaveMember", null).Result.Name);
+            Assert.Equal("Nobody", ds.SqlFetchRecord<Person>("SaveMember", null).Result.Name);
             Assert.Throws<ArgumentException>(() => ds.SqlNonQuery("dbo.Missing", null).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void M4_ParameterValuesConvertedToTheParameterType()
+        {
+            var name = new ParameterInfo { Name = "@name", SqlTypeName = "nvarchar", Max_Length = 100, DefaultValue = "Nobody", IsHasDefaultValue = true };
+            Assert.Equal("Ann", name.CreateSqlParameter("  Ann ").Value);
+            Assert.Equal("Nobody", name.CreateSqlParameter(null).Value);
+            Assert.Equal(100, name.CreateSqlParameter("x").Size);
+            var born = new ParameterInfo { Name = "@born", SqlTypeName = "datetime", Is_Output = true, DefaultValue = DBNull.Value };
+            Assert.Equal(new DateTime(1753, 1, 1), born.CreateSqlParameter("1600-05-05").Value);
+            Assert.Equal(new DateTime(2000, 1, 2), born.CreateSqlParameter("2000-01-02").Value);
+            Assert.Equal(ParameterDirection.Output, born.CreateSqlParameter(null).Direction);
+            var count = new ParameterInfo { Name = "@count", SqlTypeName = "int", DefaultValue = DBNull.Value };
+            Assert.Equal(12, count.CreateSqlParameter("12").Value);
+            Assert.Equal(DBNull.Value, count.CreateSqlParameter("twelve").Value);
+            var doc = new ParameterInfo { Name = "@doc", SqlTypeName = "xml" }.CreateSqlParameter(new { Id = 3 });
+            Assert.Equal(SqlDbType.Xml, doc.SqlDbType);
+            Assert.Equal("3", System.Xml.Linq.XElement.Parse((string)doc.Value).Element("Id").Value);
         }
 
         [Fact]
@@ -172,7 +184,7 @@ END", null, null).Wait();
             var ds = MsSqlDataSource.Create("SqlServer");
             Assert.Equal(15, ds.SqlScalar<int>("dbo.AddUp", new { a = 5 }).Result);
             Assert.Equal(7, ds.SqlScalar<int>("[dbo].[AddUp]", new { a = 5, b = 2 }).Result);
-            var table = ds.SqlFetchTable<Member>("MembersNamed", new { name = "Ann " }).Result;
+            var table = ds.SqlFetchTable<Person>("MembersNamed", new { name = "Ann " }).Result;
             Assert.Equal(1, table.Single().Id);
         }
 
@@ -187,8 +199,8 @@ END", null, null).Wait();
             Assert.Equal(ParameterDirection.Output, scalar.Parameters.Last().Direction);
             Assert.Equal(4, ds.SqlScriptScalar<int>(script, new { max = 2 }, new { total = 0 }).Result);
             Assert.Equal(2, ds.SqlScriptFetchNonQuery("SET @id = (SELECT Id FROM Member WHERE Name = @name)", new { name = "Bob" }, new { id = 0 }).Result.GetParameterValue("ID"));
-            Assert.Equal(new[] { 1, 2 }, ds.SqlScriptFetchTable<Member>("SELECT Id FROM Member WHERE Id <= @max ORDER BY Id", new { max = 2 }, null).Result.Select(m => m.Id));
-            Assert.Equal("Ann", ds.SqlScriptFetchRecord<Member>("SELECT Name FROM Member WHERE Id = 1", null, null).Result.Name);
+            Assert.Equal(new[] { 1L, 2L }, ds.SqlScriptFetchTable<Person>("SELECT Id FROM Member WHERE Id <= @max ORDER BY Id", new { max = 2 }, null).Result.Select(m => m.Id));
+            Assert.Equal("Ann", ds.SqlScriptFetchRecord<Person>("SELECT Name FROM Member WHERE Id = 1", null, null).Result.Name);
         }
 
         [Fact]
@@ -197,14 +209,14 @@ END", null, null).Wait();
             var ds = MsSqlDataSource.Create("SqlServer");
             var sets = ds.SqlFetchMultiSet("SELECT Id, Name FROM Member WHERE Id <= @max ORDER BY Id; SELECT COUNT(*) AS Total FROM Member", new { max = 2 }).Result;
             Assert.Equal(2, sets.TableCount);
-            Assert.Equal(new[] { "Ann", "Bob" }, sets.TableAs<Member>(0).Select(m => m.Name));
+            Assert.Equal(new[] { "Ann", "Bob" }, sets.TableAs<Person>(0).Select(m => m.Name));
             Assert.Equal(2, sets.GetSingleTable("0").RowCount);
             Assert.Equal(typeof(int), sets.GetSingleTable(1).RawColumns["Total"]);
             Assert.Throws<ArgumentException>(() => sets.GetSingleTable(2));
             Assert.Same(sets.GetSingleTable(1), sets.GetSingleTable(5, false));
             Assert.Throws<ArgumentException>(() => sets.GetSingleTable("x"));
             Assert.Null(sets.GetSingleTable("x", false));
-            Assert.Throws<ArgumentException>(() => sets.TableAs<Member>("x"));
+            Assert.Throws<ArgumentException>(() => sets.TableAs<Person>("x"));
 
             var withOutput = ds.SqlFetchMultiSet("SET @count = 2; SELECT 1 AS A; SELECT 2 AS B; SELECT 3 AS C", null, new { count = 0 }).Result;
             Assert.Equal(3, withOutput.TableCount);

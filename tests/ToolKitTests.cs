@@ -9,12 +9,6 @@ using Xunit;
 
 namespace Obnelio.Tests
 {
-    public class Item
-    {
-        public int Id { get; set; }
-        public string Name { get; set; }
-    }
-
     /// <summary>A web request as ASP.NET sets it up: the application's folder (with its Web.config) and HttpContext.Current.</summary>
     public static class WebRequest
     {
@@ -40,11 +34,11 @@ namespace Obnelio.Tests
             Assert.Equal("not json", text.Value);
             Assert.Equal("string", text.Attribute("type").Value);
 
-            var item = XmlSerializeHelper.DeserializeObject<Item>("<Item><Id>3</Id><Name>three</Name></Item>");
+            var item = XmlSerializeHelper.DeserializeObject<Person>("<Person><Id>3</Id><Name>three</Name></Person>");
             Assert.Equal(3, item.Id);
             Assert.Equal("three", item.Name);
-            var items = XmlSerializeHelper.DeserializeArray<Item>("<ArrayOfItem><Item><Id>1</Id></Item><Item><Id>2</Id></Item></ArrayOfItem>").ToList();
-            Assert.Equal(new[] { 1, 2 }, items.Select(i => i.Id));
+            var items = XmlSerializeHelper.DeserializeArray<Person>("<ArrayOfPerson><Person><Id>1</Id></Person><Person><Id>2</Id></Person></ArrayOfPerson>").ToList();
+            Assert.Equal(new[] { 1L, 2L }, items.Select(i => i.Id));
             var dict = XmlSerializeHelper.DictionaryFromXml("<r><A>1</A><b>2</b></r>");
             Assert.Equal("2", dict["B"]);
         }
@@ -52,11 +46,11 @@ namespace Obnelio.Tests
         [Fact]
         public void T1_BadXmlGivesEmptyOrThrows()
         {
-            Assert.Null(XmlSerializeHelper.DeserializeObject<Item>("<Item>"));
-            Assert.Empty(XmlSerializeHelper.DeserializeArray<Item>("<"));
+            Assert.Null(XmlSerializeHelper.DeserializeObject<Person>("<Person>"));
+            Assert.Empty(XmlSerializeHelper.DeserializeArray<Person>("<"));
             Assert.Empty(XmlSerializeHelper.DictionaryFromXml("<"));
-            Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeObject<Item>("<Item>", true));
-            Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeArray<Item>("<", true));
+            Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeObject<Person>("<Person>", true));
+            Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeArray<Person>("<", true));
             Assert.Throws<XmlException>(() => XmlSerializeHelper.DictionaryFromXml("<", true));
         }
 

@@ -30,9 +30,6 @@ class Tok:
         self.kind, self.text = kind, text
         self.up = text.upper() if kind == "word" else text
 
-    def __repr__(self):
-        return self.text
-
 
 def tokens(sql):
     return [Tok(m.lastgroup, m.group()) for m in TOKEN.finditer(sql)]
@@ -326,7 +323,7 @@ def datediff(part, a, b):
 
 class Session:
     def __init__(self, server, database, port):
-        self.server, self.catalog, self.database = server, server.catalog, database or "master"
+        self.catalog, self.database = server.catalog, database or "master"
         db = sqlite3.connect(server.db_path, isolation_level=None, check_same_thread=False, timeout=30, detect_types=sqlite3.PARSE_DECLTYPES)
         db.execute("ATTACH DATABASE ? AS sys", (server.sys_path,))
         props = {"net_transport": "TCP", "protocol_type": "TSQL", "auth_scheme": "SQL", "local_net_address": "127.0.0.1", "local_tcp_port": port}

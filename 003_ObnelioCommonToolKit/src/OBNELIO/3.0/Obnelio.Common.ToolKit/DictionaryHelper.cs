@@ -20,11 +20,6 @@ namespace Obnelio.Common.ToolKit
                 foreach (DictionaryEntry item in items)
                     dict[string.Format("{0}", item.Key)] = item.Value;
             }
-            else if (source is IEnumerable<KeyValuePair<string, object>> pairs)
-            {
-                foreach (var pair in pairs)
-                    dict[pair.Key] = pair.Value;
-            }
             else if (source != null)
             {
                 foreach (var property in source.GetType().GetProperties())

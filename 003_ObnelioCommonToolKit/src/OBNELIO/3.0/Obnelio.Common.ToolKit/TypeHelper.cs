@@ -26,7 +26,7 @@ namespace Obnelio.Common.ToolKit
                 if (type.IsGenericType && type.GetGenericTypeDefinition() == genericType)
                     return true;
             }
-            return givenType.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericType);
+            return false;
         }
     }
 }
