@@ -106,10 +106,11 @@ END", null, null).Wait();
         public void M2_RefreshMetadataSeesNewObjects()
         {
             var ds = MsSqlDataSource.Create("SqlServer");
+            Thread.Sleep(1100); // the structure's age is read in whole seconds
             ds.SqlScriptNonQuery("CREATE PROCEDURE dbo.CountMembers AS SELECT COUNT(*) FROM Member", null, null).Wait();
             ds.RefreshMetadata();
             Assert.Null(ds.MetaInfo.FindDbObject("CountMembers", false));
-            Thread.Sleep(5100);
+            Thread.Sleep(4300);
             ds.RefreshMetadata();
             Assert.NotNull(ds.MetaInfo.FindDbObject("CountMembers", false));
             Assert.Equal(2, ds.SqlScalar<int>("CountMembers", null).Result);
