@@ -48,6 +48,7 @@ END", null, null).Wait();
             var byName = MsSqlDataSource.Create("SqlServer");
             Assert.Equal("ObnelioTests", byName.MetaInfo.DatabaseInfo.Name);
             Assert.Equal("System.Data.SqlClient", byName.DbProviderName);
+            Assert.Equal(new Guid("7B57FC7C-DC55-4265-A2E6-FEECAA7B91A5"), byName.GUID);
             Assert.True(byName.IsDbmsDataSource());
             var byString = MsSqlDataSource.Create(ConnectionString);
             Assert.NotSame(byName, byString);
@@ -198,7 +199,17 @@ END", null, null).Wait();
             Assert.Equal(4, scalar.Data);
             Assert.Equal(2, scalar.GetParameterValue<int>("total"));
             Assert.Equal(ParameterDirection.Output, scalar.Parameters.Last().Direction);
+            var results = new IDbFetchResult[]
+            {
+                ds.SqlScriptFetchRecord(script, new { max = 2 }, new { total = 0 }).Result,
+                ds.SqlScriptFetchTable(script, new { max = 2 }, new { total = 0 }).Result,
+                ds.SqlScriptFetch<FetchXmlData, XmlElement>(script, new { max = 2 }, new { total = 0 }).Result,
+            };
+            Assert.All(results, r => Assert.Equal(2, r.GetParameterValue<int>("total")));
             Assert.Equal(4, ds.SqlScriptScalar<int>(script, new { max = 2 }, new { total = 0 }).Result);
+            object twice = ds.SqlScriptScalar(script, new { max = 2 }, new { total = 0 }).Result;
+            Assert.Equal(4, twice);
+            Assert.Equal(1, ds.SqlScriptNonQuery("UPDATE Member SET Score = @score WHERE Id = @id", new { id = 2, score = 3.5 }, new { unused = 0 }).Result);
             Assert.Equal(2, ds.SqlScriptFetchNonQuery("SET @id = (SELECT Id FROM Member WHERE Name = @name)", new { name = "Bob" }, new { id = 0 }).Result.GetParameterValue("ID"));
             Assert.Equal(new[] { 1L, 2L }, ds.SqlScriptFetchTable<Person>("SELECT Id FROM Member WHERE Id <= @max ORDER BY Id", new { max = 2 }, null).Result.Select(m => m.Id));
             Assert.Equal("Ann", ds.SqlScriptFetchRecord<Person>("SELECT Name FROM Member WHERE Id = 1", null, null).Result.Name);
