@@ -507,7 +507,7 @@ class Session:
     def create_routine(self, toks):
         definition = text(toks).strip()
         s = sig(toks)
-        s = s[3:] if s[1].up == "OR" else s
+        s = s[2:] if s[1].up == "OR" else s
         kind_word = s[1].up
         schema, name, rest = parse_name(s[2:])
         depth, as_at = 0, None
