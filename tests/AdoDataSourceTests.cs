@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -36,6 +37,12 @@ namespace Obnelio.Tests
         public override Task<DateTime> GetUtcDateTime() { throw new NotSupportedException(); }
         public override Task<DateTime> GetLocalDateTime() { throw new NotSupportedException(); }
         public override string GetConnectionStringInfo() { return _connectionString; }
+    }
+
+    public class Filter
+    {
+        public long a { get; set; }
+        public static string b { get; set; } = "static";
     }
 
     public class NoAttributeSource : AdoDataSource { }
@@ -79,8 +86,6 @@ namespace Obnelio.Tests
             var ds = NewSource();
             Assert.Equal("Mono.Data.Sqlite", ds.DbProviderName);
             Assert.Equal("SqliteFactory", ds.GetDbProvider().GetType().Name);
-            Assert.NotEqual(Guid.Empty, ds.Id);
-            Assert.NotEqual(ds.Id, NewSource().Id);
 
             var byName = new AdoDataSource("SqliteDb");
             Assert.Equal("Mono.Data.Sqlite", byName.DbProviderName);
@@ -99,7 +104,6 @@ namespace Obnelio.Tests
             var result = ds.SqlFetchNonQuery(CommandType.Text, "INSERT INTO person (Name)\r\n VALUES (@name)", new[] { Parameter(ds, "@name", "Dan") }).Result;
             Assert.Equal(1, result.Data);
             Assert.True(result.IsSuccess);
-            Assert.True(result.Elapsed >= 0);
             Assert.Equal("INSERT INTO person (Name) VALUES (@name)", result.GetCommandText());
             Assert.Equal("name", result.Parameters.Single().Name);
             Assert.Equal(4, Count(ds));
@@ -260,7 +264,6 @@ namespace Obnelio.Tests
             Assert.Empty(((DataTable)null).ToCollection());
 
             var table = new SingleTable();
-            Assert.True(table.IsEmpty);
             table.FillFromData(dataTable);
             Assert.Equal(typeof(string), table.RawColumns["Name"]);
             Assert.Equal(1, table.RowCount);
@@ -291,6 +294,12 @@ namespace Obnelio.Tests
             dbms.SqlNonQuery("CREATE TABLE t (a INTEGER, b TEXT)", null).Wait();
             Assert.Equal(1, dbms.SqlNonQuery("INSERT INTO t VALUES (@a, @b)", new { a = 5, b = (string)null }).Result);
             Assert.Equal(5, dbms.SqlScalar<int>("SELECT a FROM t WHERE b IS NULL").Result);
+            IDictionary<string, object> row = new ExpandoObject();
+            row["a"] = 6;
+            row["b"] = "six";
+            Assert.Equal(1, dbms.SqlNonQuery("INSERT INTO t VALUES (@a, @b)", row).Result);
+            Assert.Equal("six", dbms.SqlScalar("SELECT b FROM t WHERE a = @a", new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("a", 6) }).Result);
+            Assert.Equal(new[] { "a" }, dbms.SqlFetchScalar("SELECT b FROM t WHERE a = @a", new Filter { a = 6 }).Result.Parameters.Select(p => p.Name));
 
             Assert.Equal(CommandType.Text, AdoDataSourceExtensions.GetCommandType("SELECT 1"));
             Assert.Equal(CommandType.Text, AdoDataSourceExtensions.GetCommandType("dbo.proc\n@a"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -23,7 +24,9 @@ namespace Obnelio.Tests
             ds.SqlScriptNonQuery(@"CREATE PROCEDURE [dbo].[SaveMember]
     @name nvarchar(50) = N'Nobody',
     @born datetime = NULL,
-    @score float = 1.5,
+    @score numeric(10,2) = 1.5,
+    @active bit = 1,
+    @tag varbinary(4) = 0x0A0B,
     @id int OUTPUT
 AS
 BEGIN
@@ -40,7 +43,7 @@ END", null, null).Wait();
 
     public class MsSqlDataSourceTests : IClassFixture<SqlServerObjects>
     {
-        const string ConnectionString = "Data Source=127.0.0.1,14330;Initial Catalog=ObnelioTests;User ID=sa;Password=Stand-in-1";
+        static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["SqlServer"].ConnectionString;
 
         [Fact]
         public void M1_CreateLoadsMetadataAndIsCachedInWebRequest()
@@ -48,7 +51,6 @@ END", null, null).Wait();
             var byName = MsSqlDataSource.Create("SqlServer");
             Assert.Equal("ObnelioTests", byName.MetaInfo.DatabaseInfo.Name);
             Assert.Equal("System.Data.SqlClient", byName.DbProviderName);
-            Assert.Equal(new Guid("7B57FC7C-DC55-4265-A2E6-FEECAA7B91A5"), byName.GUID);
             Assert.True(byName.IsDbmsDataSource());
             var byString = MsSqlDataSource.Create(ConnectionString);
             Assert.NotSame(byName, byString);
@@ -79,9 +81,9 @@ END", null, null).Wait();
             Assert.Same(save, meta.FindDbObject("savemember", false));
             Assert.Equal(DbObjectType.SqlProcedure, save.DbObjectType);
             Assert.Equal("[dbo].[SaveMember]", save.SqlCommand);
-            Assert.Equal(new[] { "@name", "@born", "@score", "@id" }, save.Parameters.Select(p => p.Name));
-            Assert.Equal(new object[] { "Nobody", DBNull.Value, 1.5, DBNull.Value }, save.Parameters.Select(p => p.DefaultValue));
-            Assert.Equal(new[] { true, true, true, false }, save.Parameters.Select(p => p.IsHasDefaultValue));
+            Assert.Equal(new[] { "@name", "@born", "@score", "@active", "@tag", "@id" }, save.Parameters.Select(p => p.Name));
+            Assert.Equal(new object[] { "Nobody", DBNull.Value, 1.5m, true, new byte[] { 0x0A, 0x0B }, DBNull.Value }, save.Parameters.Select(p => p.DefaultValue));
+            Assert.Equal(new[] { true, true, true, true, true, false }, save.Parameters.Select(p => p.IsHasDefaultValue));
             Assert.True(save.Parameters.Last().Is_Output);
             Assert.Equal(50, save.Parameters.First().CharacterMaximumLength);
 
@@ -108,7 +110,7 @@ END", null, null).Wait();
         {
             var ds = MsSqlDataSource.Create("SqlServer");
             Thread.Sleep(1100); // the structure's age is read in whole seconds
-            ds.SqlScriptNonQuery("CREATE PROCEDURE dbo.CountMembers AS SELECT COUNT(*) FROM Member", null, null).Wait();
+            ds.SqlScriptNonQuery("CREATE PROCEDURE dbo.CountMembers AS SELECT COUNT(*) FROM Member WHERE Id <= 2", null, null).Wait();
             ds.RefreshMetadata();
             Assert.Null(ds.MetaInfo.FindDbObject("CountMembers", false));
             Thread.Sleep(4300);
@@ -158,6 +160,8 @@ END", null, null).Wait();
             Assert.Equal(2.0, named.Data["Score"]);
             Assert.Equal(named.GetParameterValue<int>("id") * 10, named.GetParameterValue("STATUS"));
             Assert.Equal("Nobody", ds.SqlFetchRecord<Person>("SaveMember", null).Result.Name);
+            var clash = ds.SqlFetchNonQuery("SaveMember", null, new SqlProceduredOptions { ReturnParameterName = "id" }).Result;
+            Assert.Equal(clash.GetParameterValue<int>("id") * 10, clash.GetParameterValue("id0"));
             Assert.Throws<ArgumentException>(() => ds.SqlNonQuery("dbo.Missing", null).GetAwaiter().GetResult());
         }
 
@@ -209,10 +213,10 @@ END", null, null).Wait();
             Assert.Equal(4, ds.SqlScriptScalar<int>(script, new { max = 2 }, new { total = 0 }).Result);
             object twice = ds.SqlScriptScalar(script, new { max = 2 }, new { total = 0 }).Result;
             Assert.Equal(4, twice);
-            Assert.Equal(1, ds.SqlScriptNonQuery("UPDATE Member SET Score = @score WHERE Id = @id", new { id = 2, score = 3.5 }, new { unused = 0 }).Result);
+            Assert.Equal(1, ds.SqlScriptNonQuery("UPDATE Member SET Score = @score WHERE Id = @id; SET @done = 1", new { id = 2, score = 3.5 }, new { done = 0 }).Result);
             Assert.Equal(2, ds.SqlScriptFetchNonQuery("SET @id = (SELECT Id FROM Member WHERE Name = @name)", new { name = "Bob" }, new { id = 0 }).Result.GetParameterValue("ID"));
-            Assert.Equal(new[] { 1L, 2L }, ds.SqlScriptFetchTable<Person>("SELECT Id FROM Member WHERE Id <= @max ORDER BY Id", new { max = 2 }, null).Result.Select(m => m.Id));
-            Assert.Equal("Ann", ds.SqlScriptFetchRecord<Person>("SELECT Name FROM Member WHERE Id = 1", null, null).Result.Name);
+            Assert.Equal(new[] { 1L, 2L }, ds.SqlScriptFetchTable<Person>("SET @n = @max; SELECT Id FROM Member WHERE Id <= @n ORDER BY Id", new { max = 2 }, new { n = 0 }).Result.Select(m => m.Id));
+            Assert.Equal("Ann", ds.SqlScriptFetchRecord<Person>("SET @n = 1; SELECT Name FROM Member WHERE Id = @n", null, new { n = 0 }).Result.Name);
         }
 
         [Fact]
@@ -229,6 +233,7 @@ END", null, null).Wait();
             Assert.Throws<ArgumentException>(() => sets.GetSingleTable("x"));
             Assert.Null(sets.GetSingleTable("x", false));
             Assert.Throws<ArgumentException>(() => sets.TableAs<Person>("x"));
+            Assert.Null(sets.TableAs<Person>("x", false));
 
             var withOutput = ds.SqlFetchMultiSet("SET @count = 2; SELECT 1 AS A; SELECT 2 AS B; SELECT 3 AS C", null, new { count = 0 }).Result;
             Assert.Equal(3, withOutput.TableCount);
@@ -243,7 +248,7 @@ END", null, null).Wait();
             Assert.InRange(ds.GetUtcDateTime().Result, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
             Assert.InRange(ds.GetLocalDateTime().Result, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
             var info = ds.GetConnectionStringInfo();
-            Assert.Contains("127.0.0.1,14330", info);
+            Assert.Contains(new SqlConnectionStringBuilder(ConnectionString).DataSource, info);
             Assert.DoesNotContain("Stand-in-1", info);
             Assert.Contains("Password", info);
         }

@@ -51,6 +51,8 @@ namespace Obnelio.Tests
             Assert.Empty(XmlSerializeHelper.DictionaryFromXml("<"));
             Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeObject<Person>("<Person>", true));
             Assert.Throws<XmlException>(() => XmlSerializeHelper.DeserializeArray<Person>("<", true));
+            Assert.Empty(XmlSerializeHelper.DeserializeArray<Person>("<ArrayOfPerson><Person><Id>three</Id></Person></ArrayOfPerson>"));
+            Assert.Throws<InvalidOperationException>(() => XmlSerializeHelper.DeserializeArray<Person>("<ArrayOfPerson><Person><Id>three</Id></Person></ArrayOfPerson>", true));
             Assert.Throws<XmlException>(() => XmlSerializeHelper.DictionaryFromXml("<", true));
         }
 

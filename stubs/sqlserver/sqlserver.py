@@ -20,8 +20,8 @@ COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_A
 # ---------------------------------------------------------------- T-SQL text
 TOKEN = re.compile(r"""(?P<ws>\s+)|(?P<cm>--[^\n]*|/\*.*?\*/)|(?P<str>[Nn]?'(?:[^']|'')*')|(?P<br>\[(?:[^\]]|\]\])*\])
  |(?P<dq>"(?:[^"]|"")*")|(?P<sysvar>@@\w+)|(?P<var>@\w+)|(?P<hex>0[xX][0-9A-Fa-f]*)|(?P<num>\d+(?:\.\d*)?(?:[eE][-+]?\d+)?|\.\d+)
- |(?P<word>[A-Za-z_#][\w$#]*)|(?P<op><>|<=|>=|!=|\+=|\|\||.)""", re.S | re.X)
-STARTS = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "CREATE", "ALTER", "DROP", "RETURN", "EXEC", "EXECUTE", "PRINT", "WITH"}
+ |(?P<word>[A-Za-z_#][\w$#]*)|(?P<op><>|<=|>=|!=|\|\||.)""", re.S | re.X)
+STARTS = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "CREATE", "DROP", "RETURN", "WITH"}
 DT_RE = re.compile(r"^\d{4}-\d{2}-\d{2}[ T]\d{2}:\d{2}:\d{2}(\.\d+)?$")
 
 
@@ -71,7 +71,7 @@ def split_statements(sql):
         if t.kind in ("ws", "cm"):
             cur.append(t)
             continue
-        routine = len(seen) > 1 and seen[0] in ("CREATE", "ALTER") and (seen[1] in ("PROC", "PROCEDURE", "FUNCTION") or seen[1] == "OR")
+        routine = len(seen) > 1 and seen[0] == "CREATE" and seen[1] in ("PROC", "PROCEDURE", "FUNCTION")
         if depth == 0 and not routine and (t.text == ";" or (t.kind == "word" and t.up in STARTS and seen and not (
                 t.up == "SELECT" and (seen[-1] in ("UNION", "ALL", "EXCEPT", "INTERSECT") or (seen[0] == "INSERT" and "SELECT" not in seen and "VALUES" not in seen) or seen[0] == "WITH")
                 or t.up == "SET" and seen[0] == "UPDATE" and "SET" not in seen))):
@@ -322,11 +322,11 @@ def datediff(part, a, b):
 
 
 class Session:
-    def __init__(self, server, database, port):
+    def __init__(self, server, database, address):
         self.catalog, self.database = server.catalog, database or "master"
         db = sqlite3.connect(server.db_path, isolation_level=None, check_same_thread=False, timeout=30, detect_types=sqlite3.PARSE_DECLTYPES)
         db.execute("ATTACH DATABASE ? AS sys", (server.sys_path,))
-        props = {"net_transport": "TCP", "protocol_type": "TSQL", "auth_scheme": "SQL", "local_net_address": "127.0.0.1", "local_tcp_port": port}
+        props = {"net_transport": "TCP", "protocol_type": "TSQL", "auth_scheme": "SQL", "local_net_address": address[0], "local_tcp_port": address[1]}
         for name, n, fn in [("GETDATE", 0, lambda: fmt(datetime.datetime.now())), ("GETUTCDATE", 0, lambda: fmt(datetime.datetime.utcnow())),
                             ("DATEADD", 3, dateadd), ("DATEDIFF", 3, datediff), ("DB_NAME", 0, lambda: self.database),
                             ("OBJECT_NAME", 1, self.catalog.object_name), ("SCHEMA_NAME", 1, self.catalog.schema_name),
@@ -455,15 +455,14 @@ class Session:
                         variables[p[0].text[1:].lower()] = coerce(self.value(rest[1:], variables), type_name)
                     self.types[p[0].text[1:].lower()] = type_name
             elif first == "SET":
-                if len(s) > 2 and s[1].kind == "var" and s[2].text in ("=", "+="):
+                if len(s) > 2 and s[1].kind == "var" and s[2].text == "=":
                     name = s[1].text[1:].lower()
                     if name not in variables:
                         raise SqlError(137, 'Must declare the scalar variable "%s".' % s[1].text)
-                    expr = s[3:] if s[2].text == "=" else [s[1], Tok("op", "+"), Tok("op", "(")] + s[3:] + [Tok("op", ")")]
-                    variables[name] = coerce(self.value(expr, variables), self.types.get(name))
+                    variables[name] = coerce(self.value(s[3:], variables), self.types.get(name))
             elif first == "RETURN":
                 return self.value(s[1:], variables) if len(s) > 1 else 0
-            elif first in ("CREATE", "ALTER") and len(s) > 1 and s[1].up != "TABLE" and (s[1].up in ("PROC", "PROCEDURE", "FUNCTION") or s[1].up == "OR"):
+            elif first == "CREATE" and len(s) > 1 and s[1].up in ("PROC", "PROCEDURE", "FUNCTION"):
                 self.create_routine(toks)
             elif first == "SELECT" and len(s) > 2 and s[1].kind == "var" and s[2].text == "=":
                 self.select_assign(s, variables)
@@ -507,7 +506,6 @@ class Session:
     def create_routine(self, toks):
         definition = text(toks).strip()
         s = sig(toks)
-        s = s[2:] if s[1].up == "OR" else s
         kind_word = s[1].up
         schema, name, rest = parse_name(s[2:])
         depth, as_at = 0, None
@@ -567,7 +565,7 @@ class Session:
             variables = {}
             for p in routine.params:
                 self.types[p["name"][1:].lower()] = p["type"]
-                variables[p["name"][1:].lower()] = coerce(self.value(p["default"], {}), p["type"]) if p["default"] else None
+                variables[p["name"][1:].lower()] = None
             for pname, status, ti, value in params:
                 variables[pname[1:].lower()] = value
             status = self.run(split_statements(text(routine.body)), variables, out, True) or 0
@@ -779,12 +777,8 @@ def column_type(values):
         return {"t": 0x26, "len": 4 if all(-2 ** 31 <= v < 2 ** 31 for v in vals) else 8}
     if all(isinstance(v, (int, float)) for v in vals):
         return {"t": 0x6D, "len": 8}
-    if all(isinstance(v, decimal.Decimal) for v in vals):
-        return {"t": 0x6A, "len": 17, "prec": 38, "scale": max(-v.as_tuple().exponent for v in vals)}
     if all(isinstance(v, datetime.datetime) or isinstance(v, str) and DT_RE.match(v) for v in vals):
         return {"t": 0x6F, "len": 8}
-    if all(isinstance(v, uuid.UUID) for v in vals):
-        return {"t": 0x24, "len": 16}
     big = any(len(v if isinstance(v, (str, bytes)) else str(v)) > 4000 for v in vals)
     if all(isinstance(v, bytes) for v in vals):
         return {"t": 0xA5, "len": 0xFFFF if big else 8000}
@@ -859,7 +853,7 @@ class Handler(socketserver.BaseRequestHandler):
                 packet_size = struct.unpack("<I", data[8:12])[0]
                 ib, cch = struct.unpack("<HH", data[68:72])
                 database = data[ib:ib + 2 * cch].decode("utf-16-le") or "master"
-                session = Session(self.server, database, self.server.server_address[1])
+                session = Session(self.server, database, self.request.getsockname())
                 out = envchange(1, bvarchar(database), bvarchar("master"))
                 out += envchange(7, bytes([5]) + COLLATION, b"\x00")
                 ack = b"\x01\x74\x00\x00\x04" + bvarchar("Microsoft SQL Server") + bytes([14, 0, 0x0F, 0xA0])

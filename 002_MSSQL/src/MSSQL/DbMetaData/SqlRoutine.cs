@@ -63,7 +63,7 @@ namespace Obnelio.AdoNet.MSSQL
                 var temp = returnValueName;
                 for (int i = 0; i < 255; i++)
                 {
-                    if (!sqlParameters.Where(x => StringHelper.IsEquals(returnValueName, x.ParameterName, true)).Any())
+                    if (!sqlParameters.Where(x => StringHelper.IsEquals(returnValueName.TrimStart('@'), x.ParameterName.TrimStart('@'), true)).Any())
                         break;
 
                     returnValueName = $"{temp}{i}";

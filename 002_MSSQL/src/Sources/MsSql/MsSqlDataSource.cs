@@ -332,7 +332,7 @@ namespace Obnelio.AdoNet.MSSQL
         /// </exception>
         public IEnumerable<T> TableAs<T>(string key, bool isThrowNotFound = true  )
         {
-            return GetSingleTable(key, isThrowNotFound).Rows.ConvertArray<T>(false);
+            return GetSingleTable(key, isThrowNotFound)?.Rows.ConvertArray<T>(false);
         }
 
         public IEnumerable<T> TableAs<T>(int tableIndex = 0, bool isThrowNotFound = true )
@@ -494,6 +494,11 @@ namespace Obnelio.AdoNet.MSSQL
             if (sqlDbTypeName.ToLower().Equals("sysname"))
             {
                 return SqlDbType.NVarChar;
+            }
+
+            if (sqlDbTypeName.ToLower().Equals("numeric"))
+            {
+                return SqlDbType.Decimal;
             }
 
             foreach (SqlDbType type in Enum.GetValues(typeof(SqlDbType)))

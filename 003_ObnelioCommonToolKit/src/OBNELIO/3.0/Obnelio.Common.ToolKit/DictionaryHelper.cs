@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace Obnelio.Common.ToolKit
 {
@@ -10,7 +11,7 @@ namespace Obnelio.Common.ToolKit
     public static class DictionaryHelper
     {
         /// <summary>
-        /// 对象（匿名对象、字典）转换为字典，null 为空字典
+        /// 对象（匿名对象、字典、键值对集合）转换为字典，null 为空字典
         /// </summary>
         public static IDictionary<string, object> ToDictionary(this object source, bool ignoreCase)
         {
@@ -20,9 +21,14 @@ namespace Obnelio.Common.ToolKit
                 foreach (DictionaryEntry item in items)
                     dict[string.Format("{0}", item.Key)] = item.Value;
             }
+            else if (source is IEnumerable<KeyValuePair<string, object>> pairs)
+            {
+                foreach (var pair in pairs)
+                    dict[pair.Key] = pair.Value;
+            }
             else if (source != null)
             {
-                foreach (var property in source.GetType().GetProperties())
+                foreach (var property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     if (property.CanRead && property.GetIndexParameters().Length == 0)
                         dict[property.Name] = property.GetValue(source, null);

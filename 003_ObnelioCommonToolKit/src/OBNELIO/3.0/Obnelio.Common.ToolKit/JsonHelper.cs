@@ -23,7 +23,7 @@ namespace Obnelio.Common.ToolKit
         }
 
         /// <summary>
-        /// 转换为指定类型：简单类型用 Convert，其他类型经 JSON 转换
+        /// 转换为指定类型：简单类型用 Convert（T-SQL 的 bit 1/0 与 0x 十六进制也可），其他类型经 JSON 转换
         /// </summary>
         public static object ConvertObject(Type type, object value, object defaultValue, bool isThrowException = false)
         {
@@ -36,6 +36,10 @@ namespace Obnelio.Common.ToolKit
                     return value;
                 if (target == typeof(Guid))
                     return Guid.Parse(value.ToString());
+                if (target == typeof(bool) && (value.Equals("1") || value.Equals("0")))
+                    return value.Equals("1");
+                if (target == typeof(byte[]) && value is string hex && hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                    return ByteContertHelper.StringToByteArray(hex);
                 if (target.IsEnum)
                     return Enum.Parse(target, value.ToString(), true);
                 if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(target))

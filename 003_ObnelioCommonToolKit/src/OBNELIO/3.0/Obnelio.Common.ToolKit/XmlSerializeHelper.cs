@@ -77,7 +77,7 @@ namespace Obnelio.Common.ToolKit
                 xmlDocument.XmlResolver = null;
                 xmlDocument.LoadXml(xmlString);
                 if (xmlDocument.DocumentElement != null)
-                    return DeserializeArray<T>(xmlDocument.DocumentElement);
+                    return DeserializeArray<T>(xmlDocument.DocumentElement).ToList();
             }
             catch
             {
