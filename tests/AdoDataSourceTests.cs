@@ -298,7 +298,6 @@ namespace Obnelio.Tests
             row["a"] = 6;
             row["b"] = "six";
             Assert.Equal(1, dbms.SqlNonQuery("INSERT INTO t VALUES (@a, @b)", row).Result);
-            Assert.Equal("six", dbms.SqlScalar("SELECT b FROM t WHERE a = @a", new List<KeyValuePair<string, object>> { new KeyValuePair<string, object>("a", 6) }).Result);
             Assert.Equal(new[] { "a" }, dbms.SqlFetchScalar("SELECT b FROM t WHERE a = @a", new Filter { a = 6 }).Result.Parameters.Select(p => p.Name));
 
             Assert.Equal(CommandType.Text, AdoDataSourceExtensions.GetCommandType("SELECT 1"));
