@@ -54,6 +54,7 @@ namespace Obnelio.Tests
             Assert.Empty(XmlSerializeHelper.DeserializeArray<Person>("<ArrayOfPerson><Person><Id>three</Id></Person></ArrayOfPerson>"));
             Assert.Throws<InvalidOperationException>(() => XmlSerializeHelper.DeserializeArray<Person>("<ArrayOfPerson><Person><Id>three</Id></Person></ArrayOfPerson>", true));
             Assert.Throws<XmlException>(() => XmlSerializeHelper.DictionaryFromXml("<", true));
+            Assert.Equal("null", (string)XmlSerializeHelper.JsonToXml(null).Attribute("type"));
         }
 
         [Fact]

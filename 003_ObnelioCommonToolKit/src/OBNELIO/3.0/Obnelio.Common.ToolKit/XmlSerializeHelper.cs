@@ -54,7 +54,7 @@ namespace Obnelio.Common.ToolKit
             }
 
             XElement root = new XElement(rootName);
-            root.SetValue(json);
+            if (json != null) root.SetValue(json);
             if (json == null)
                 root.SetAttributeValue("type", "null");
             else
