@@ -139,6 +139,8 @@ namespace Obnelio.Tests
             var none = ds.SqlFetchRecord(CommandType.Text, "SELECT * FROM person WHERE Id < 0", null).Result;
             Assert.True(none.IsEmpty);
             Assert.Equal(0, none.Count);
+            var pair = ds.SqlFetchRecord(CommandType.Text, "SELECT * FROM person a JOIN person b ON b.Id = a.Id + 1 ORDER BY a.Id", null).Result;
+            Assert.Equal(new object[] { "Ann", "Bob" }, new[] { pair.Data["Name"], pair.Data["Name1"] });
         }
 
         [Fact]
@@ -154,6 +156,8 @@ namespace Obnelio.Tests
             var people = ds.SqlFetchTable<Person>(CommandType.Text, "SELECT * FROM person WHERE Score IS NOT NULL ORDER BY Id", null).Result;
             Assert.Equal(new double?[] { 1.5, 3 }, people.Select(p => p.Score));
             Assert.True(ds.SqlFetchTable(CommandType.Text, "SELECT * FROM person WHERE Id < 0", null).Result.IsEmpty);
+            var pairs = ds.SqlFetchTable(CommandType.Text, "SELECT a.Name, b.Name FROM person a JOIN person b ON b.Id = a.Id + 1 ORDER BY a.Id", null).Result;
+            Assert.Equal(new object[] { "Bob", "Cid" }, pairs.Data.Select(r => r["Name1"]));
         }
 
         [Fact]
@@ -253,10 +257,11 @@ namespace Obnelio.Tests
             var fromReader = ds.GetDbConnectionResult(c =>
             {
                 var command = c.CreateCommand();
-                command.CommandText = "SELECT Id, Name FROM person ORDER BY Id";
+                command.CommandText = "SELECT Id, Name, Id + 1 AS Id FROM person ORDER BY Id";
                 using (var reader = command.ExecuteReader()) return reader.ToCollection();
             });
             Assert.Equal(new object[] { "Ann", "Bob", "Cid" }, fromReader.Select(r => r["Name"]));
+            Assert.Equal(2L, fromReader.First()["Id1"]);
             var dataTable = new DataTable();
             dataTable.Columns.Add("Name", typeof(string));
             dataTable.Rows.Add("Ann");

@@ -122,10 +122,7 @@ namespace Obnelio.AdoNet.Core
         {
             using (var dataRow = await command.ExecuteReaderAsync())
             {
-                string[] arrayColumns =
-                    Enumerable.Range(0, dataRow.FieldCount)
-                        .Select(dataRow.GetName)
-                        .ToArray();
+                string[] arrayColumns = dataRow.GetColumnNames();
 
                 int columnCount = arrayColumns.Count(); // кол-во колонок в запросе
                 Dictionary<string, Type> cols = new Dictionary<string, Type>(columnCount);
@@ -262,10 +259,7 @@ namespace Obnelio.AdoNet.Core
         public static IList<IDictionary<string, object>> ToCollection(this IDataReader reader)
         {
             if (reader == null || reader.FieldCount == 0) return new List<IDictionary<string, object>>();
-            string[] columns =
-                Enumerable.Range(0, reader.FieldCount)
-                    .Select(reader.GetName)
-                    .ToArray();
+            string[] columns = reader.GetColumnNames();
 
             int columnCount = columns.Count();
             var lines = new List<IDictionary<string, object>>();
@@ -283,6 +277,21 @@ namespace Obnelio.AdoNet.Core
                 lines.Add(row);
             }
             return lines;
+        }
+
+        /// <summary>
+        /// Имена колонок результата запроса. Повторное имя (например, id в JOIN двух таблиц) получает номер, как в DataTable: id, id1, id2.
+        /// </summary>
+        internal static string[] GetColumnNames(this IDataRecord reader)
+        {
+            var names = new List<string>(reader.FieldCount);
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                string name = reader.GetName(i);
+                for (int n = 1; names.Contains(name); n++) name = reader.GetName(i) + n;
+                names.Add(name);
+            }
+            return names.ToArray();
         }
     }
 

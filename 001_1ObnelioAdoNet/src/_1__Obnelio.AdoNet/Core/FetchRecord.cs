@@ -33,7 +33,7 @@ namespace Obnelio.AdoNet.Core
 
             using (var dataReader = await command.ExecuteReaderAsync())
             {
-                var columnNames = Enumerable.Range(0, dataReader.FieldCount).Select(dataReader.GetName).ToArray();
+                var columnNames = dataReader.GetColumnNames();
                 var countOfColumns = columnNames.Count();
 
                 var columns = new Dictionary<string, Type>(countOfColumns);
