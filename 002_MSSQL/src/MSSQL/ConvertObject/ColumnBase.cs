@@ -157,7 +157,7 @@ namespace Obnelio.AdoNet.MSSQL
                 }
             }
 
-            if (this.SqlDbType == SqlDbType.DateTime)
+            if (this.SqlDbType == SqlDbType.DateTime && value != null && value != DBNull.Value)
             {
                 var dateTime = JsonHelper.ConvertObject<DateTime>(value, DateTime.MinValue);
                 var mssqldateMinValue = new DateTime(1753, 1, 1);

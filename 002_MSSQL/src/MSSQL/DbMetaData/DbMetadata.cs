@@ -126,7 +126,7 @@ namespace Obnelio.AdoNet.MSSQL
 
             if (deltaUtcNow.TotalSeconds < 5) return;
 
-            this._dbObjects = new SortedDictionary<string, DbObject>();
+            var dbObjects = new SortedDictionary<string, DbObject>();
 
             var queryBuilder = new StringBuilder();
             queryBuilder.Append(DatabaseInfo.SqlScript());
@@ -152,7 +152,7 @@ namespace Obnelio.AdoNet.MSSQL
                         var sqlRoutine = SqlRoutine.Create(rawDbObject, rawParameters);
                         if (sqlRoutine != null)
                         {
-                            this._dbObjects.Add(k, sqlRoutine);
+                            dbObjects.Add(k, sqlRoutine);
                         }
                         break;
                     default:
@@ -163,6 +163,7 @@ namespace Obnelio.AdoNet.MSSQL
             {
                 stopwatch.Stop();
             }
+            this._dbObjects = dbObjects;
             this.ElapsedSeconds = Math.Round(stopwatch.Elapsed.TotalSeconds, 3);
             this.UtcLastRefreshMetaInfo = DateTime.UtcNow;
         }

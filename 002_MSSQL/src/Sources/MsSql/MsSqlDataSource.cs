@@ -337,7 +337,7 @@ namespace Obnelio.AdoNet.MSSQL
 
         public IEnumerable<T> TableAs<T>(int tableIndex = 0, bool isThrowNotFound = true )
         {
-            return GetSingleTable(tableIndex, isThrowNotFound).Rows.ConvertArray<T>(false);
+            return GetSingleTable(tableIndex, isThrowNotFound)?.Rows.ConvertArray<T>(false);
         }
 
 
@@ -399,7 +399,7 @@ namespace Obnelio.AdoNet.MSSQL
                 tableIndex = TableCount - 1;
             }
 
-            return Data.ElementAt(tableIndex).Value ;
+            return Data.ElementAtOrDefault(tableIndex).Value ;
            
         }
 
@@ -580,10 +580,14 @@ namespace Obnelio.AdoNet.MSSQL
 
                 case SqlDbType.Date:
 
-                case SqlDbType.Time:
                 case SqlDbType.DateTime2:
                     {
                         return isNullable ? typeof(DateTime?) : typeof(DateTime);
+                    }
+
+                case SqlDbType.Time:
+                    {
+                        return isNullable ? typeof(TimeSpan?) : typeof(TimeSpan);
                     }
 
                 case SqlDbType.Decimal:

@@ -200,22 +200,22 @@ namespace Obnelio.AdoNet.MSSQL
                     DefaultValue = ByteContertHelper.StringToByteArray(str);
                     break;
                 case LiteralType.Odbc:
-
-                    if (literal.LiteralType.Equals(OdbcLiteralType.Date))
+                    var odbcLiteralType = ((OdbcLiteral)literal).OdbcLiteralType;
+                    if (odbcLiteralType == OdbcLiteralType.Date)
                     {
                         DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
-                    else if (literal.LiteralType.Equals(OdbcLiteralType.Guid))
+                    else if (odbcLiteralType == OdbcLiteralType.Guid)
                     {
                         DefaultValue = JsonHelper.ConvertObject<Guid>(str);
                     }
-                    else if (literal.LiteralType.Equals(OdbcLiteralType.Time))
+                    else if (odbcLiteralType == OdbcLiteralType.Time)
                     {
                         DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
-                    else if (literal.LiteralType.Equals(OdbcLiteralType.Timestamp))
+                    else if (odbcLiteralType == OdbcLiteralType.Timestamp)
                     {
-                        DefaultValue = ByteContertHelper.StringToByteArray(str);
+                        DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
                     break;
                 case LiteralType.Identifier:
