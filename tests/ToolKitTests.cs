@@ -73,6 +73,8 @@ namespace Obnelio.Tests
                 Assert.Equal(3, WebCacheHelper.FromCache(null, func, "t2"));
                 Assert.Equal(4, WebCacheHelper.FromCache(null, func, "t2", isResetCache: true));
                 Assert.Equal(4, WebCacheHelper.FromCache(null, func, "t2"));
+                Assert.Equal(100, WebCacheHelper.FromCache(null, () => 100, "t2"));
+                Assert.Null(WebCacheHelper.FromCache<string>(null, () => null));
             }
             finally
             {

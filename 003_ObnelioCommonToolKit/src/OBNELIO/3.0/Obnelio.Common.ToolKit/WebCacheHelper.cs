@@ -26,7 +26,7 @@ namespace Obnelio.Common.ToolKit
             if (cache == null)
                 cache = HttpRuntime.Cache;
 
-            var cacheKey = string.Format("cache{0}{1}", keyPrefix, func);
+            var cacheKey = string.Format("cache{0}{1}.{2}", keyPrefix, func.Method.DeclaringType, func.Method);
             var cached = cache[cacheKey];
             if (cached != null && !isResetCache)
                 return (TResult)cached;
@@ -37,7 +37,8 @@ namespace Obnelio.Common.ToolKit
                 //最少5秒缓存
                 if (cacheDurationSeconds < 5)
                     cacheDurationSeconds = 5;
-                cache.Insert(cacheKey, result, null, DateTime.UtcNow.AddSeconds(cacheDurationSeconds), TimeSpan.Zero);
+                if (result != null)
+                    cache.Insert(cacheKey, result, null, DateTime.UtcNow.AddSeconds(cacheDurationSeconds), TimeSpan.Zero);
                 return result;
             }
         }
