@@ -62,10 +62,10 @@ namespace Obnelio.AdoNet.Core
                         .Where(c => c.GetParameters().Count() == 1).ToArray();
                 for (int i = 0; i < constructors.Count(); i++)
                 {
-                    var information = constructors[i];
-                    if (information.GetParameters().Where(p => p.ParameterType == typeof(string)).Count() == 1)
+                    var candidate = constructors[i];
+                    if (candidate.GetParameters().Where(p => p.ParameterType == typeof(string)).Count() == 1)
                     {
-                        constructor = information;
+                        constructor = candidate;
                         break;
                     }
                 }

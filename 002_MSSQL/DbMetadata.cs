@@ -96,9 +96,9 @@ namespace Obnelio.AdoNet.MSSQL
                   
                     var lastRefreshSecondsStructDB = await DataSource.SqlScalar<int>(query);
                     int refreshSeconds = lastRefreshSecondsStructDB;
-                    var deltaUtcNow2 = DateTime.UtcNow - this.UtcLastRefreshMetaInfo;
-                    deltaUtcNow2 = deltaUtcNow2.Duration();
-                    if (deltaUtcNow2.TotalSeconds > refreshSeconds)
+                    var lockedDeltaUtcNow = DateTime.UtcNow - this.UtcLastRefreshMetaInfo;
+                    lockedDeltaUtcNow = lockedDeltaUtcNow.Duration();
+                    if (lockedDeltaUtcNow.TotalSeconds > refreshSeconds)
                     {
                         await this.RefreshMetaInfo();
                     }
@@ -141,8 +141,8 @@ namespace Obnelio.AdoNet.MSSQL
 
             foreach (var rawDbObject in rawDbObjects)
             {
-                var k = StringHelper.ToSingleLine(rawDbObject.SpecificName).ToLower();
-                k = k.Replace("[", string.Empty).Replace("]", string.Empty);
+                var key = StringHelper.ToSingleLine(rawDbObject.SpecificName).ToLower();
+                key = key.Replace("[", string.Empty).Replace("]", string.Empty);
 
                 switch (rawDbObject.DbObjectType)
                 {
@@ -152,7 +152,7 @@ namespace Obnelio.AdoNet.MSSQL
                         var sqlRoutine = SqlRoutine.Create(rawDbObject, rawParameters);
                         if (sqlRoutine != null)
                         {
-                            dbObjects.Add(k, sqlRoutine);
+                            dbObjects.Add(key, sqlRoutine);
                         }
                         break;
                     default:
@@ -197,14 +197,14 @@ namespace Obnelio.AdoNet.MSSQL
         public T FindDbObject<T>(string dbObjectName, bool isThrowNotFound)
             where T : DbObject
         {
-            var o = this.FindDbObject(dbObjectName, isThrowNotFound);
-            if (o != null && typeof(T).IsAssignableFrom(o.GetType()))
+            var dbObject = this.FindDbObject(dbObjectName, isThrowNotFound);
+            if (dbObject != null && typeof(T).IsAssignableFrom(dbObject.GetType()))
             {
-                return (T)o;
+                return (T)dbObject;
             }
             else if (isThrowNotFound)
             {
-                throw new ArgumentException(o == null ? $@"Объект ""{dbObjectName}"" заданного типа ""{typeof(T).Name}"" не найден в базе данных ""{this.DatabaseInfo.Name}""" : $@"Объект ""{dbObjectName}"" типа ""{o.GetType().Name}"" найден в базе данных ""{this.DatabaseInfo.Name}"", но он не соответствует заданному типу ""{typeof(T).Name}"" ");
+                throw new ArgumentException(dbObject == null ? $@"Объект ""{dbObjectName}"" заданного типа ""{typeof(T).Name}"" не найден в базе данных ""{this.DatabaseInfo.Name}""" : $@"Объект ""{dbObjectName}"" типа ""{dbObject.GetType().Name}"" найден в базе данных ""{this.DatabaseInfo.Name}"", но он не соответствует заданному типу ""{typeof(T).Name}"" ");
             }
             return default(T);
         }
@@ -217,7 +217,7 @@ namespace Obnelio.AdoNet.MSSQL
         {
             if (String.IsNullOrEmpty(dbObjectName)) return null;
 
-            var k = StringHelper
+            var nameParts = StringHelper
                     .SplitString(StringHelper.ToSingleLine(dbObjectName).Trim().ToLower()
                     .Replace("[", string.Empty).Replace("]", string.Empty), '.')
                     .Where(s => s.Trim().Length > 0)
@@ -226,14 +226,14 @@ namespace Obnelio.AdoNet.MSSQL
             string schemaname = string.Empty;
             string objectname = string.Empty;
 
-            switch (k.Count())
+            switch (nameParts.Count())
             {
                 case 2:
-                    schemaname = k.FirstOrDefault().Trim();
-                    objectname = k.LastOrDefault().Trim();
+                    schemaname = nameParts.FirstOrDefault().Trim();
+                    objectname = nameParts.LastOrDefault().Trim();
                     break;
                 case 1:
-                    objectname = k.FirstOrDefault().Trim();
+                    objectname = nameParts.FirstOrDefault().Trim();
                     break;
                 default:
                     break;
@@ -250,11 +250,11 @@ namespace Obnelio.AdoNet.MSSQL
             }
             else
             {
-                var query2 = _dbObjects
+                var query = _dbObjects
                     .Where(i => i.Key.EndsWith(String.Format(".{0}", objectname)));
-                if (query2.Count() == 1)
+                if (query.Count() == 1)
                 {
-                    return query2.FirstOrDefault().Value;
+                    return query.FirstOrDefault().Value;
                 }
             }
 

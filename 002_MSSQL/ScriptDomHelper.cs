@@ -124,22 +124,22 @@ namespace Obnelio.AdoNet.MSSQL
         }
 
         /// <summary>
-        /// 解析Store Procedure[sqlRoutineDefinifion] 参数列表
+        /// 解析Store Procedure[sqlRoutineDefinition] 参数列表
         /// e.g.
         /// CREATE PROCEDURE [dbo].[uspGetEmployeeManagers]  
         ///    @BusinessEntityID [int], 
         ///    @name varchar(max)='default_value'
         /// </summary>
-        /// <param name="sqlRoutineDefinifion"></param>
+        /// <param name="sqlRoutineDefinition"></param>
         /// <returns></returns>
-        public static IList<ProcedureParameterParse> GetProcedureParameters(string sqlRoutineDefinifion)
+        public static IList<ProcedureParameterParse> GetProcedureParameters(string sqlRoutineDefinition)
         {
-            if (sqlRoutineDefinifion == null)
+            if (sqlRoutineDefinition == null)
             {
                 return new List<ProcedureParameterParse>();
             }
 
-            var text = sqlRoutineDefinifion;
+            var text = sqlRoutineDefinition;
             if (text.ToLower().Contains("begin"))
             {
                 text = StringHelper.SplitString(text, "begin", true).FirstOrDefault();
@@ -150,7 +150,7 @@ namespace Obnelio.AdoNet.MSSQL
             var visitor = ScriptDomHelper.GetSqlFragmentVisitor<SqlRoutineVisitor>(text, out errors, false);
             if (errors.Any())
             {
-                visitor = ScriptDomHelper.GetSqlFragmentVisitor<SqlRoutineVisitor>(sqlRoutineDefinifion, out errors, false);
+                visitor = ScriptDomHelper.GetSqlFragmentVisitor<SqlRoutineVisitor>(sqlRoutineDefinition, out errors, false);
             }
 
             if (visitor == null)
@@ -168,67 +168,67 @@ namespace Obnelio.AdoNet.MSSQL
         /// <returns></returns>
         public static object GetLiteralValue(Literal literal)
         {
-            object DefaultValue = DBNull.Value;
+            object defaultValue = DBNull.Value;
             if (literal == null || literal.Value == null)
-                return DefaultValue;
+                return defaultValue;
 
             string str = literal.Value;
             switch (literal.LiteralType)
             {
                 case LiteralType.Integer:
-                    DefaultValue = JsonHelper.ConvertObject<int>(str);
+                    defaultValue = JsonHelper.ConvertObject<int>(str);
                     break;
                 case LiteralType.Real:
-                    DefaultValue = JsonHelper.ConvertObject<decimal>(str);
+                    defaultValue = JsonHelper.ConvertObject<decimal>(str);
                     break;
                 case LiteralType.Money:
-                    DefaultValue = JsonHelper.ConvertObject<decimal>(str);
+                    defaultValue = JsonHelper.ConvertObject<decimal>(str);
                     break;
                 case LiteralType.Binary:
-                    DefaultValue = ByteContertHelper.StringToByteArray(str);
+                    defaultValue = ByteContertHelper.StringToByteArray(str);
                     break;
                 case LiteralType.String:
-                    DefaultValue = str?.ToString();
+                    defaultValue = str?.ToString();
                     break;
                 case LiteralType.Null:
-                    DefaultValue = DBNull.Value;
+                    defaultValue = DBNull.Value;
                     break;
                 case LiteralType.Default:
-                    DefaultValue = ByteContertHelper.StringToByteArray(str);
+                    defaultValue = ByteContertHelper.StringToByteArray(str);
                     break;
                 case LiteralType.Max:
-                    DefaultValue = ByteContertHelper.StringToByteArray(str);
+                    defaultValue = ByteContertHelper.StringToByteArray(str);
                     break;
                 case LiteralType.Odbc:
                     var odbcLiteralType = ((OdbcLiteral)literal).OdbcLiteralType;
                     if (odbcLiteralType == OdbcLiteralType.Date)
                     {
-                        DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
+                        defaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
                     else if (odbcLiteralType == OdbcLiteralType.Guid)
                     {
-                        DefaultValue = JsonHelper.ConvertObject<Guid>(str);
+                        defaultValue = JsonHelper.ConvertObject<Guid>(str);
                     }
                     else if (odbcLiteralType == OdbcLiteralType.Time)
                     {
-                        DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
+                        defaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
                     else if (odbcLiteralType == OdbcLiteralType.Timestamp)
                     {
-                        DefaultValue = JsonHelper.ConvertObject<DateTime>(str);
+                        defaultValue = JsonHelper.ConvertObject<DateTime>(str);
                     }
                     break;
                 case LiteralType.Identifier:
-                    DefaultValue = ByteContertHelper.StringToByteArray(str);
+                    defaultValue = ByteContertHelper.StringToByteArray(str);
                     break;
                 case LiteralType.Numeric:
-                    DefaultValue = JsonHelper.ConvertObject<decimal>(str);
+                    defaultValue = JsonHelper.ConvertObject<decimal>(str);
                     break;
                 default:
-                    DefaultValue = literal.Value;
+                    defaultValue = literal.Value;
                     break;
             }
-            return DefaultValue;
+            return defaultValue;
         }
 
         public static T GetSqlFragmentVisitor<T>(string sqlText, out IList<ParseError> errors, bool isAcceptChildren = false) where T : TSqlFragmentVisitor, new()

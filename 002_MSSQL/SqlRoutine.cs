@@ -37,11 +37,11 @@ namespace Obnelio.AdoNet.MSSQL
 
             foreach (var dbParameter in this.Parameters)
             {
-                var dbParameter_inputValue = inputValues.GetValue(dbParameter.Name.TrimStart('@'),dbParameter.DefaultValue);
+                var inputValue = inputValues.GetValue(dbParameter.Name.TrimStart('@'),dbParameter.DefaultValue);
 
                 if (!String.IsNullOrEmpty(dbParameter.Name))
                 {
-                    sqlParameters.Add(dbParameter.CreateSqlParameter(dbParameter_inputValue));
+                    sqlParameters.Add(dbParameter.CreateSqlParameter(inputValue));
                 }
             }
 
@@ -60,13 +60,13 @@ namespace Obnelio.AdoNet.MSSQL
 
                 //нам нужно виртуальное имя возвращаемого значения, а также во избежании нечаянного совпадения берем какое-то "кривое имя"
                 //если такое "кривое имя" имеется, то мы через временный кортеж находим возможное имя
-                var temp = returnValueName;
+                var baseReturnValueName = returnValueName;
                 for (int i = 0; i < 255; i++)
                 {
                     if (!sqlParameters.Where(x => StringHelper.IsEquals(returnValueName.TrimStart('@'), x.ParameterName.TrimStart('@'), true)).Any())
                         break;
 
-                    returnValueName = $"{temp}{i}";
+                    returnValueName = $"{baseReturnValueName}{i}";
                 }
 
                 var sqlReturnParameter = new SqlParameter();
@@ -86,12 +86,12 @@ namespace Obnelio.AdoNet.MSSQL
 
             foreach (var p in this.Parameters)
             {
-                var parseinfo = parsedParameters.Where(pd => pd.VariableName.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
-                if (parseinfo != null)
+                var parsedParameter = parsedParameters.Where(pd => pd.VariableName.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                if (parsedParameter != null)
                 {
-                    p.IsHasDefaultValue = parseinfo.IsHasDefaultValue;
-                    p.DefaultValue = parseinfo.DefaultValue;
-                    p.Definition = parseinfo.Definition;
+                    p.IsHasDefaultValue = parsedParameter.IsHasDefaultValue;
+                    p.DefaultValue = parsedParameter.DefaultValue;
+                    p.Definition = parsedParameter.Definition;
                 }
             }
         }
