@@ -131,7 +131,7 @@ namespace Obnelio.AdoNet.Core
                     command.CommandTimeout = commandTimeout < 5 ? 5 : commandTimeout; //Обязательно ставим таймаут не меньше 5 сек, иначе возможны ошибки соединения из-за тайм-аута
                     command.CommandType = commandType;
                     command.CommandText = string.Format("{0}", commandText).Trim();
-                    if (parameters != null) { command.Parameters.AddRange(parameters.Select(p => p).ToArray()); }
+                    if (parameters != null) { command.Parameters.AddRange(parameters.ToArray()); }
 
                     //Событие "StartDbCommand"
                     if (OnStartDbCommandEvent != null) { OnStartDbCommandEvent(this, new DbCommandEventArgs(command, false)); }

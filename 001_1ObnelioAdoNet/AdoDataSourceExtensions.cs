@@ -72,8 +72,7 @@ namespace Obnelio.AdoNet.Core
             }
             if (constructor != null)
             {
-                var parameters = new object[] {nameOrConnectionString};
-                return (TDbmsDataSource) constructor.Invoke(parameters);
+                return (TDbmsDataSource) constructor.Invoke(new object[] {nameOrConnectionString});
             }
             throw new ArgumentException(
                 string.Format(

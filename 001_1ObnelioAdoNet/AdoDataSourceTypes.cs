@@ -312,8 +312,7 @@ namespace Obnelio.AdoNet.Core
         public override async Task<int> GetDataAsync(AdoDataSource datasource, System.Data.Common.DbCommand command)
         {
             // выполнение запроса без возвращения результатов
-            var fetchData = await command.ExecuteNonQueryAsync();
-            return fetchData;
+            return await command.ExecuteNonQueryAsync();
         }
     }
 
@@ -338,8 +337,7 @@ namespace Obnelio.AdoNet.Core
         public override async Task<object> GetDataAsync(AdoDataSource datasource, System.Data.Common.DbCommand command)
         {
             // выполнение скалярной команды без возвращения результатов
-            var fetchData = await command.ExecuteScalarAsync();
-            return fetchData;
+            return await command.ExecuteScalarAsync();
         }
 
         /// <inheritdoc />

@@ -33,13 +33,10 @@ namespace Obnelio.AdoNet.Core
         /// <returns>IEnumerable{DbFactoryInfo}.</returns>
         public static IEnumerable<DbFactoryInfo> GetAllDbFactoryInfo()
         {
-            var list = new List<DbFactoryInfo>();
-
             using (var dt = DbProviderFactories.GetFactoryClasses())
             {
-                list = JsonHelper.ConvertObject<IEnumerable<DbFactoryInfo>>(dt.ToCollection(), new List<DbFactoryInfo>(), false).ToList();
+                return JsonHelper.ConvertObject<IEnumerable<DbFactoryInfo>>(dt.ToCollection(), new List<DbFactoryInfo>(), false).ToList();
             }
-            return list;
 
         }
     }

@@ -5,12 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Obnelio.Common.ToolKit;
 
-using DbType = System.Data.DbType;
-using IDbCommand = System.Data.IDbCommand;
-using IDataParameter = System.Data.IDataParameter;
-using NameValueCollection = System.Collections.Specialized.NameValueCollection;
-
-
 namespace Obnelio.AdoNet.Core
 {
     /// <summary>
@@ -140,8 +134,7 @@ namespace Obnelio.AdoNet.Core
         #region 辅助方法
         protected virtual IEnumerable<TDbParameter> CreateDbParameters(ParameterDirection direction, Object sourceValues)
         {
-            List<TDbParameter> list = new List<TDbParameter>();
-            return AppendParameters(list, direction, sourceValues);
+            return AppendParameters(new List<TDbParameter>(), direction, sourceValues);
         }
 
         protected virtual IEnumerable<TDbParameter> AppendParameters(
@@ -155,11 +148,9 @@ namespace Obnelio.AdoNet.Core
                 list.AddRange(source);
             }
 
-            foreach (var kvp in (IDictionary<String, Object>)DictionaryHelper.ToDictionary(sourceValues, false))
+            foreach (var kvp in DictionaryHelper.ToDictionary(sourceValues, false))
             {
-                String name = kvp.Key;
-                Object value = kvp.Value;
-                TDbParameter parameter = CreateDbParameter(direction, name, value);
+                TDbParameter parameter = CreateDbParameter(direction, kvp.Key, kvp.Value);
                 if (parameter != null)
                 {
                     list.Add(parameter);

@@ -29,8 +29,6 @@ namespace Obnelio.AdoNet.Core
 
         public override async Task<IDictionary<string, object>> GetDataAsync(AdoDataSource datasource, DbCommand command)
         {
-            IDictionary<string, object> model = new Dictionary<string, object>();
-
             using (var dataReader = await command.ExecuteReaderAsync())
             {
                 var columnNames = dataReader.GetColumnNames();
@@ -57,11 +55,9 @@ namespace Obnelio.AdoNet.Core
                 }
 
                 Count = dataRows.Count;
-                model = dataRows.FirstOrDefault();
                 RawColumns = columns;
+                return dataRows.FirstOrDefault();
             }
-
-            return model;
         }
 
         public TEntity DatasAs<TEntity>()

@@ -32,15 +32,12 @@ namespace Obnelio.AdoNet.Core
 
         public override async Task<IEnumerable<IDictionary<string, object>>> GetDataAsync(AdoDataSource datasource, DbCommand command)
         {
-            var dataRows = new List<IDictionary<string, object>>().AsEnumerable();
-
             var singleTable = new SingleTable();
             await singleTable.FillAsync(datasource, command);
 
-            dataRows = singleTable.Rows;
             RawColumns = singleTable.RawColumns;
 
-            return dataRows;
+            return singleTable.Rows;
         }
 
         public IEnumerable<TEntity> DataAs<TEntity>()

@@ -33,7 +33,7 @@ namespace Obnelio.AdoNet.MSSQL
             get
             {
                 if (_dbObjects == null) return 0;
-                return _dbObjects.Values.AsEnumerable().Count();
+                return _dbObjects.Count;
             }
         }
 
@@ -51,8 +51,7 @@ namespace Obnelio.AdoNet.MSSQL
             {
                 if (this._dbObjects == null)
                 {
-                    IEnumerable<DbObject> dbObjects = new List<DbObject>();
-                    return dbObjects;
+                    return new List<DbObject>();
                 }
 
                 return this._dbObjects.Values.AsEnumerable();
@@ -94,8 +93,7 @@ namespace Obnelio.AdoNet.MSSQL
                     var query = @"DECLARE @last_modify datetime = (SELECT max(modify_date) FROM [sys].[objects]);
                         SELECT DATEDIFF(second, @last_modify, GETDATE()) as [Seconds];";
                   
-                    var lastRefreshSecondsStructDB = await DataSource.SqlScalar<int>(query);
-                    int refreshSeconds = lastRefreshSecondsStructDB;
+                    int refreshSeconds = await DataSource.SqlScalar<int>(query);
                     var lockedDeltaUtcNow = DateTime.UtcNow - this.UtcLastRefreshMetaInfo;
                     lockedDeltaUtcNow = lockedDeltaUtcNow.Duration();
                     if (lockedDeltaUtcNow.TotalSeconds > refreshSeconds)
@@ -112,8 +110,7 @@ namespace Obnelio.AdoNet.MSSQL
         public async Task< DateTime> LastModifiedDbStructure()
         {
             var query = @"SELECT max(modify_date) FROM [sys].[objects];";
-            DateTime o  = await DataSource.SqlScalar<DateTime>(query);
-            return o;
+            return await DataSource.SqlScalar<DateTime>(query);
         }
 
         private async Task RefreshMetaInfo()
@@ -260,8 +257,7 @@ namespace Obnelio.AdoNet.MSSQL
 
             if (isThrowNotFound)
             {
-                Exception e = new ArgumentException($@"Объект ""{dbObjectName}"" не найден в базе данных ""{this.DatabaseInfo.Name}""");
-                throw e;
+                throw new ArgumentException($@"Объект ""{dbObjectName}"" не найден в базе данных ""{this.DatabaseInfo.Name}""");
             }
             return null;
         }

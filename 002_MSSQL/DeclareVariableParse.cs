@@ -27,7 +27,7 @@ namespace Obnelio.AdoNet.MSSQL
 
             DefaultValue = DBNull.Value;
 
-            Nullable = input.Nullable != null ? Nullable = input.Nullable.Nullable : false;
+            Nullable = input.Nullable != null ? input.Nullable.Nullable : false;
 
             IList<TSqlParserToken> list = new List<TSqlParserToken>();
             foreach (var item in input.ScriptTokenStream.Skip(input.FirstTokenIndex))

@@ -225,9 +225,7 @@ namespace Obnelio.AdoNet.MSSQL
                 returnParameterName = (options as SqlProceduredOptions).ReturnParameterName;
             }
 
-            var dict = inputValues.ToDictionary(true);
-            
-            return routine.BuildParameters(dict, returnParameterName);
+            return routine.BuildParameters(inputValues.ToDictionary(true), returnParameterName);
         }
 
         public static MsSqlDataSource Create(string nameOrConnectionString, int cacheDurationSeconds = 600)
@@ -460,7 +458,7 @@ namespace Obnelio.AdoNet.MSSQL
             // Чтобы не грубить, то выясняем, кокой тип поддерживается для SqlParameter-а
             var p = new SqlParameter();
 
-            var dbTypeConverter = TypeDescriptor.GetConverter((object)p.DbType);
+            var dbTypeConverter = TypeDescriptor.GetConverter(p.DbType);
 
             if (dbTypeConverter.CanConvertFrom(type))
             {

@@ -245,7 +245,7 @@ namespace Obnelio.AdoNet.MSSQL
                 {
                     tSqlFragmentFromText.Accept(t);
                 }
-            };
+            }
             return t;
         }
 

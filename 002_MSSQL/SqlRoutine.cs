@@ -81,7 +81,7 @@ namespace Obnelio.AdoNet.MSSQL
 
         private void SetParameters(IEnumerable<ParameterInfo> rawParameters)
         {
-            this.Parameters = rawParameters != null ? rawParameters.Where(p => p.Object_Id == this.Object_Id).Select(p => p).OrderBy(p=>p.Parameter_Id).ToArray() : new List<ParameterInfo>().ToArray() ;
+            this.Parameters = rawParameters != null ? rawParameters.Where(p => p.Object_Id == this.Object_Id).OrderBy(p=>p.Parameter_Id).ToArray() : new List<ParameterInfo>().ToArray() ;
             var parsedParameters = ScriptDomHelper.GetProcedureParameters(Definition);
 
             foreach (var p in this.Parameters)
@@ -108,7 +108,7 @@ namespace Obnelio.AdoNet.MSSQL
             else
             {
                 IEnumerable<string> parameters = this.Parameters == null
-                ? (new List<String>()).AsEnumerable<string>()
+                ? new List<String>()
                 : this.Parameters
                     .Where(i => !String.IsNullOrEmpty(i.Name))
                     .Where(i => !i.Is_Output)
