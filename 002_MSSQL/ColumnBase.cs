@@ -3,6 +3,7 @@ using Obnelio.Common.ToolKit;
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Data.SqlTypes;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
@@ -160,7 +161,7 @@ namespace Obnelio.AdoNet.MSSQL
             if (this.SqlDbType == SqlDbType.DateTime && value != null && value != DBNull.Value)
             {
                 var dateTime = JsonHelper.ConvertObject<DateTime>(value, DateTime.MinValue);
-                var mssqldateMinValue = new DateTime(1753, 1, 1);
+                var mssqldateMinValue = SqlDateTime.MinValue.Value;
                 if (dateTime < mssqldateMinValue)
                 {
                     prm.Value = mssqldateMinValue;
