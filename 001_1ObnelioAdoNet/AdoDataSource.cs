@@ -329,14 +329,14 @@ namespace Obnelio.AdoNet.Core
 
         public static string GetProviderNameFromAttribute(Type dataSourceType)
         {
-            var remoteServerTypeAttr = dataSourceType.GetAttribute<DataSourceInfoAttribute>();
+            var dataSourceInfo = dataSourceType.GetAttribute<DataSourceInfoAttribute>();
 
-            if (remoteServerTypeAttr == null) { throw new ArgumentNullException(string.Format("Класс {0} должен быть помечен атрибутом [{1}]", dataSourceType.FullName, typeof(DataSourceInfoAttribute).FullName)); }
+            if (dataSourceInfo == null) { throw new ArgumentNullException(string.Format("Класс {0} должен быть помечен атрибутом [{1}]", dataSourceType.FullName, typeof(DataSourceInfoAttribute).FullName)); }
 
-            var remoteServerType = remoteServerTypeAttr.DbProviderName;
-            if (string.IsNullOrEmpty(remoteServerType)) { throw new ArgumentNullException(string.Format("Класс {0} помечен атрибутом [{1}] c пустым свойством \"DbProviderName\".", dataSourceType.FullName, typeof(DataSourceInfoAttribute).FullName)); }
+            var dbProviderName = dataSourceInfo.DbProviderName;
+            if (string.IsNullOrEmpty(dbProviderName)) { throw new ArgumentNullException(string.Format("Класс {0} помечен атрибутом [{1}] c пустым свойством \"DbProviderName\".", dataSourceType.FullName, typeof(DataSourceInfoAttribute).FullName)); }
 
-            return remoteServerType.Trim();
+            return dbProviderName.Trim();
         }
         #endregion
 

@@ -120,31 +120,31 @@ namespace Obnelio.AdoNet.Core
         /// <param name="command">DB-команда, обычно должна быть заранее выполнена для того, чтобы получить результаты полей из команды.</param>
         public virtual async Task FillAsync(AdoDataSource datasource, System.Data.Common.DbCommand command)
         {
-            using (var dataRow = await command.ExecuteReaderAsync())
+            using (var dataReader = await command.ExecuteReaderAsync())
             {
-                string[] arrayColumns = dataRow.GetColumnNames();
+                string[] arrayColumns = dataReader.GetColumnNames();
 
                 int columnCount = arrayColumns.Count(); // кол-во колонок в запросе
                 Dictionary<string, Type> cols = new Dictionary<string, Type>(columnCount);
                 for (int i = 0; i < columnCount; i++)
                 {
-                    cols.Add(arrayColumns[i], dataRow.GetFieldType(i));
+                    cols.Add(arrayColumns[i], dataReader.GetFieldType(i));
                 }
-                List<Dictionary<string, object>> r = new List<Dictionary<string, object>>();
-                while (dataRow.Read())
+                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                while (dataReader.Read())
                 {
                     // Создаем новую строку данных сложного запроса на основе только что прочитанной строки (возможно, не лучший вариант).
-                    object[] datarows = new object[columnCount];
-                    dataRow.GetValues(datarows);
+                    object[] values = new object[columnCount];
+                    dataReader.GetValues(values);
                     Dictionary<string, object> row = new Dictionary<string, object>(columnCount);
                     for (int i = 0; i < columnCount; i++)
                     {
-                        row.Add(arrayColumns[i], datarows[i]);
+                        row.Add(arrayColumns[i], values[i]);
                     }
-                    r.Add(row);
+                    rows.Add(row);
                 }
                 this.RawColumns = cols;
-                this.Rows = r;
+                this.Rows = rows;
             }
         }
 
@@ -267,12 +267,12 @@ namespace Obnelio.AdoNet.Core
             while (reader.Read())
             {
                 // Создаем новую строку данных сложного запроса на основе только что прочитанной строки (возможно, не лучший вариант).
-                object[] dataRows = new object[columnCount];
-                reader.GetValues(dataRows);
+                object[] values = new object[columnCount];
+                reader.GetValues(values);
                 Dictionary<string, object> row = new Dictionary<string, object>(columnCount);
                 for (int i = 0; i < columnCount; i++)
                 {
-                    row.Add(columns[i], dataRows[i]);
+                    row.Add(columns[i], values[i]);
                 }
                 lines.Add(row);
             }

@@ -169,13 +169,13 @@ namespace Obnelio.AdoNet.Core
 
             if (commandType == CommandType.StoredProcedure)
             {
-                var entities = CreateSqlRoutineParameters(inputValues, options, ref commandText);
-                return new Tuple<CommandType, IEnumerable<TDbParameter>>(commandType, entities);
+                var parameters = CreateSqlRoutineParameters(inputValues, options, ref commandText);
+                return new Tuple<CommandType, IEnumerable<TDbParameter>>(commandType, parameters);
             }
             else
             {
-                var entities = CreateDbParameters(ParameterDirection.Input, inputValues);
-                return new Tuple<CommandType, IEnumerable<TDbParameter>>(commandType, entities);
+                var parameters = CreateDbParameters(ParameterDirection.Input, inputValues);
+                return new Tuple<CommandType, IEnumerable<TDbParameter>>(commandType, parameters);
             }
         }
         #endregion

@@ -298,14 +298,14 @@ namespace Obnelio.AdoNet.MSSQL
                     int i = 0;
                     for (i = 0; i < ds.Tables.Count; i++)
                     {
-                        var dataTable = new SingleTable();
+                        var singleTable = new SingleTable();
 
                         using (DataTable dt = ds.Tables[i])
                         {
-                            dataTable.FillFromData(dt);
+                            singleTable.FillFromData(dt);
                         }
 
-                        result.Add(string.Format("{0}", i), dataTable);
+                        result.Add(string.Format("{0}", i), singleTable);
                     }
 
                     TableCount = i; 

@@ -27,55 +27,55 @@ namespace Obnelio.AdoNet.MSSQL
         /// <returns></returns>
         public static IEnumerable<string> GetTableNamesFromSQL(string sqlText)
         {
-            var info = new List<string>();
+            var tableNames = new List<string>();
             if (string.IsNullOrEmpty(sqlText))
             {
-                return info;
+                return tableNames;
             }
             IList<ParseError> errors = new List<ParseError>();
             TSql120Parser tSql120Parser = new TSql120Parser(true);
-            TSqlTokenType[] first = new TSqlTokenType[]
+            TSqlTokenType[] tableKeywordTypes = new TSqlTokenType[]
             {
                 TSqlTokenType.From,
                 TSqlTokenType.Join
             };
-            TSqlTokenType[] second = new TSqlTokenType[]
+            TSqlTokenType[] identifierTypes = new TSqlTokenType[]
             {
                 TSqlTokenType.Identifier,
                 TSqlTokenType.QuotedIdentifier
             };
             StringBuilder stringBuilder = new StringBuilder();
-            using (TextReader fragments = new StringReader(sqlText))
+            using (TextReader textReader = new StringReader(sqlText))
             {
-                IList<TSqlParserToken> tokenStream = tSql120Parser.GetTokenStream(fragments, out errors);
+                IList<TSqlParserToken> tokenStream = tSql120Parser.GetTokenStream(textReader, out errors);
                 for (int i = 0; i < tokenStream.Count; i++)
                 {
-                    if (first.Contains(tokenStream[i].TokenType))
+                    if (tableKeywordTypes.Contains(tokenStream[i].TokenType))
                     {
                         for (int j = i + 1; j < tokenStream.Count; j++)
                         {
                             TSqlParserToken tSqlParserToken = tokenStream[j];
                             if (tSqlParserToken.TokenType != TSqlTokenType.LeftParenthesis)
                             {
-                                if (!second.Contains(tSqlParserToken.TokenType))
+                                if (!identifierTypes.Contains(tSqlParserToken.TokenType))
                                 {
                                     break;
                                 }
                                 stringBuilder.Clear();
                                 ScriptDomHelper.GetQuotedIdentifier(tSqlParserToken, stringBuilder);
-                                while (j + 2 < tokenStream.Count && tokenStream[j + 1].TokenType == TSqlTokenType.Dot && second.Contains(tokenStream[j + 2].TokenType))
+                                while (j + 2 < tokenStream.Count && tokenStream[j + 1].TokenType == TSqlTokenType.Dot && identifierTypes.Contains(tokenStream[j + 2].TokenType))
                                 {
                                     stringBuilder.Append(tokenStream[j + 1].Text);
                                     ScriptDomHelper.GetQuotedIdentifier(tokenStream[j + 2], stringBuilder);
                                     j += 2;
                                 }
-                                info.Add(stringBuilder.ToString());
+                                tableNames.Add(stringBuilder.ToString());
                                 break;
                             }
                         }
                     }
                 }
-                return from tableName in info.Distinct<string>()
+                return from tableName in tableNames.Distinct<string>()
                        orderby tableName
                        select tableName;
             }
@@ -233,20 +233,20 @@ namespace Obnelio.AdoNet.MSSQL
 
         public static T GetSqlFragmentVisitor<T>(string sqlText, out IList<ParseError> errors, bool isAcceptChildren = false) where T : TSqlFragmentVisitor, new()
         {
-            T t = Activator.CreateInstance<T>();
+            T visitor = Activator.CreateInstance<T>();
             TSqlFragment tSqlFragmentFromText = ScriptDomHelper.GetTSqlFragmentFromText(sqlText, out errors);
             if (tSqlFragmentFromText != null)
             {
                 if (isAcceptChildren)
                 {
-                    tSqlFragmentFromText.AcceptChildren(t);
+                    tSqlFragmentFromText.AcceptChildren(visitor);
                 }
                 else
                 {
-                    tSqlFragmentFromText.Accept(t);
+                    tSqlFragmentFromText.Accept(visitor);
                 }
             }
-            return t;
+            return visitor;
         }
 
         /// <summary>
