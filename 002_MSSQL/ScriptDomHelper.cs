@@ -32,7 +32,7 @@ namespace Obnelio.AdoNet.MSSQL
             {
                 return tableNames;
             }
-            IList<ParseError> errors = new List<ParseError>();
+            IList<ParseError> errors;
             TSql120Parser tSql120Parser = new TSql120Parser(true);
             TSqlTokenType[] tableKeywordTypes = new TSqlTokenType[]
             {
@@ -114,7 +114,7 @@ namespace Obnelio.AdoNet.MSSQL
         /// <returns></returns>
         public static IList<DeclareVariableParse> GetDeclareVariables(string sqlText)
         {
-            IList<ParseError> errors = default(IList<ParseError>);
+            IList<ParseError> errors;
             var visitor = ScriptDomHelper.GetSqlFragmentVisitor<SqlTextParseVisitor>(sqlText, out errors, false);
             if (visitor == null)
             {
@@ -146,7 +146,7 @@ namespace Obnelio.AdoNet.MSSQL
                 text = ScriptDomHelper.RemoveCommentsFromSQL(text);
                 text = $"{text} begin SET NOCOUNT OFF; end";
             }
-            IList<ParseError> errors = new List<ParseError>();
+            IList<ParseError> errors;
             var visitor = ScriptDomHelper.GetSqlFragmentVisitor<SqlRoutineVisitor>(text, out errors, false);
             if (errors.Any())
             {
@@ -282,7 +282,7 @@ namespace Obnelio.AdoNet.MSSQL
         {
             if (sql == null)
                 return string.Empty;
-            IList<ParseError> errors = new List<ParseError>();
+            IList<ParseError> errors;
             var tSqlFragment = ScriptDomHelper.GetTSqlFragmentFromText(sql, out errors);
             if (tSqlFragment == null || tSqlFragment.ScriptTokenStream == null)
                 return string.Empty;
@@ -304,7 +304,7 @@ namespace Obnelio.AdoNet.MSSQL
         {
             if (string.IsNullOrEmpty(sql))
                 sql = string.Empty;
-            IList<ParseError> errors = new List<ParseError>();
+            IList<ParseError> errors;
             ScriptDomHelper.GetTSqlFragmentFromText(sql, out errors);
             if (errors != null && errors.Any())
             {

@@ -47,7 +47,6 @@ namespace Obnelio.Common.ToolKit
                 using (var reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(json), XmlDictionaryReaderQuotas.Max))
                 {
                     var xmlElement = XElement.Load(reader);
-                    rootName = xmlElement.Name.LocalName;
                     xmlDocument.LoadXml(xmlElement.ToString());
                 }
                 return XElement.Parse(xmlDocument.InnerXml);
